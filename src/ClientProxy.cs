@@ -381,7 +381,7 @@ public class ClientProxy : IDisposable
         }
 
         // Send response back to client
-        if (response != null && _outbound.Enqueue(response, snapshot: false) == GatewayOutboundQueue.EnqueueResult.Overflow)
+        if (response != null && _outbound.Enqueue(response, isSnapshot: false) == GatewayOutboundQueue.EnqueueResult.Overflow)
             SetCloseReason("slow-consumer: outbound queue full (auth reply)");
     }
 

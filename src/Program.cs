@@ -63,6 +63,10 @@ class Program
                 optionsBuilder.UseNpgsql(dbPassword);
                 var dbOptions = optionsBuilder.Options;
                 var dbContextFactory = new GameAuthDbContextFactory(dbOptions);
+                // Creates the tables on first start. A database that can't be reached throws
+                // here, and the gateway goes on without auth.
+                using (var db = dbContextFactory.CreateDbContext())
+                    db.Database.EnsureCreated();
 
                 var passwordHasher = new PasswordHasher();
                 var tokenService = TokenService.FromConfiguration("VelteDor", "VelteDor", 15, 365);
