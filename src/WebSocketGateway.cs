@@ -52,6 +52,8 @@ public class WebSocketGateway
 
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls($"http://{_bind}:{_port}");
+        // The framework's per-request lines would drown the gateway's own.
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         app.UseWebSockets();
 
