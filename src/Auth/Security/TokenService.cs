@@ -21,7 +21,7 @@ public class TokenService
     public TimeSpan RefreshTokenLifetime { get; }
     public int AccessTokenLifetimeSeconds => (int)_accessLifetime.TotalSeconds;
 
-    public TokenService(byte[] key, string issuer, string audience, int accessMinutes, int refreshDays)
+    private TokenService(byte[] key, string issuer, string audience, int accessMinutes, int refreshDays)
     {
         _credentials = new SigningCredentials(new SymmetricSecurityKey(key), SecurityAlgorithms.HmacSha256);
         _issuer = issuer;
