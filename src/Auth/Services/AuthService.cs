@@ -60,7 +60,7 @@ public partial class AuthService
             return new CheckUsernameResult { Message = UsernameRule };
 
         await using var db = _dbFactory.CreateDbContext();
-        if (await UsernameExistsAsync(db, username!))
+        if (await AccountsNamed(db, username!).AnyAsync())
             return new CheckUsernameResult { Exists = true, Message = "That username is taken." };
         return new CheckUsernameResult { CanRegister = true, Message = "That username is available." };
     }
@@ -76,7 +76,7 @@ public partial class AuthService
             return AuthResult.Failure(AuthResultType.InvalidInput, "Password must be at least 8 characters.");
 
         await using var db = _dbFactory.CreateDbContext();
-        if (await UsernameExistsAsync(db, username!))
+        if (await AccountsNamed(db, username!).AnyAsync())
             return AuthResult.Failure(AuthResultType.UsernameTaken, "That username is taken.");
         if (await db.Accounts.AnyAsync(a => a.Email == email))
             return AuthResult.Failure(AuthResultType.EmailTaken, "An account with that email already exists.");
@@ -103,7 +103,7 @@ public partial class AuthService
     {
         email = (email ?? "").Trim().ToLowerInvariant();
         await using var db = _dbFactory.CreateDbContext();
-        var pending = await db.PendingRegistrations.FirstOrDefaultAsync(p => p.Email == email && p.ExpiresAt > DateTime.UtcNow);
+        var pending = await FindUnexpiredPendingAsync(db, email);
         if (pending == null || !_passwordHasher.Verify(code ?? "", pending.CodeHash))
             return AuthResult.Failure(AuthResultType.InvalidCode, "Invalid or expired verification code.");
 
@@ -117,7 +117,7 @@ public partial class AuthService
         await using var db = _dbFactory.CreateDbContext();
         PendingRegistration? pending = null;
         if (_emailTokens.TryValidate(token, out var email))
-            pending = await db.PendingRegistrations.FirstOrDefaultAsync(p => p.Email == email && p.ExpiresAt > DateTime.UtcNow);
+            pending = await FindUnexpiredPendingAsync(db, email);
         if (pending == null)
             return AuthResult.Failure(AuthResultType.InvalidToken, "This verification link is invalid, expired or already used.");
 
@@ -128,8 +128,7 @@ public partial class AuthService
     public async Task<AuthResult> LoginAsync(string username, string password, string? clientIp)
     {
         await using var db = _dbFactory.CreateDbContext();
-        var lower = (username ?? "").ToLowerInvariant();
-        var account = await db.Accounts.FirstOrDefaultAsync(a => a.Username.ToLower() == lower);
+        var account = await AccountsNamed(db, username ?? "").FirstOrDefaultAsync();
         // An unknown user and a wrong password answer alike, so login does not reveal which
         // usernames exist.
         if (account == null || !_passwordHasher.Verify(password ?? "", account.PasswordHash))
@@ -158,11 +157,15 @@ public partial class AuthService
         return await IssueTokensAsync(db, account);
     }
 
-    private static Task<bool> UsernameExistsAsync(GameAuthDbContext db, string username)
+    /// <summary>A username is unique ignoring case, for every lookup.</summary>
+    private static IQueryable<Account> AccountsNamed(GameAuthDbContext db, string username)
     {
         var lower = username.ToLowerInvariant();
-        return db.Accounts.AnyAsync(a => a.Username.ToLower() == lower);
+        return db.Accounts.Where(a => a.Username.ToLower() == lower);
     }
+
+    private static Task<PendingRegistration?> FindUnexpiredPendingAsync(GameAuthDbContext db, string email)
+        => db.PendingRegistrations.FirstOrDefaultAsync(p => p.Email == email && p.ExpiresAt > DateTime.UtcNow);
 
     private static async Task<Account> CreateAccountAsync(GameAuthDbContext db, PendingRegistration pending)
     {
