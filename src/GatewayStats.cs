@@ -539,7 +539,8 @@ public static class HostNetSampler
             acc.TxSum += tx;
             acc.RxSum += rx;
             if (tx > acc.TxMax) acc.TxMax = tx;
-            if (long.TryParse(f[6], NumberStyles.Integer, Inv, out var retrans) && retrans > 0) acc.Retransmitting++;
+            // The retransmit count is hex too.
+            if (ParseHex(f[6]) > 0) acc.Retransmitting++;
         }
     }
 
