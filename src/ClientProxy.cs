@@ -98,6 +98,9 @@ public class ClientProxy : IDisposable
     /// </summary>
     private int _closed;
 
+    /// <summary>The write loop, which CloseAsync lets drain the outbound queue.</summary>
+    private Task? _writeTask;
+
     public string? CloseReason => _closeReason;
 
     /// <summary>Record a reason, but only the first one: the first thing that went wrong is the
@@ -167,7 +170,7 @@ public class ClientProxy : IDisposable
         {
             var wsToUdpTask = WebSocketToUdpLoop();
             var udpToWsTask = UdpReceiveLoop();
-            var sendTask = WebSocketWriteLoop();
+            var sendTask = _writeTask = WebSocketWriteLoop();
             var keepAliveTask = KeepAliveLoop();
 
             // WhenAny does not rethrow a loop's exception. Each loop records its own close reason,
@@ -234,8 +237,8 @@ public class ClientProxy : IDisposable
                     assembly.SetLength(0);
                     // If this block already ended the message, there is nothing left to skip.
                     // Skipping anyway would swallow the next message.
-                    if (!receiveResult.EndOfMessage)
-                        await SkipRestOfMessageAsync(buffer);
+                    if (!receiveResult.EndOfMessage && await SkipRestOfMessageAsync(buffer))
+                        break;
                     continue;
                 }
 
@@ -304,15 +307,23 @@ public class ClientProxy : IDisposable
         }
     }
 
-    /// <summary>Consume and discard the remainder of the current WebSocket message.</summary>
-    private async Task SkipRestOfMessageAsync(byte[] buffer)
+    /// <summary>Consume and discard the remainder of the current WebSocket message. Returns true
+    /// when the client closed the socket meanwhile: the close is recorded here, as no further
+    /// receive is possible.</summary>
+    private async Task<bool> SkipRestOfMessageAsync(byte[] buffer)
     {
         while (!_cts.Token.IsCancellationRequested)
         {
             var r = await _webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), _cts.Token);
-            if (r.MessageType == WebSocketMessageType.Close || r.EndOfMessage)
+            if (r.MessageType == WebSocketMessageType.Close)
+            {
+                SetCloseReason($"client-closed: {(int?)r.CloseStatus} {r.CloseStatusDescription}".TrimEnd());
+                return true;
+            }
+            if (r.EndOfMessage)
                 break;
         }
+        return false;
     }
 
     /// <summary>
@@ -679,8 +690,11 @@ public class ClientProxy : IDisposable
             Console.WriteLine($"[ClientProxy] {_clientId}: Closing connection ({_closeReason})");
 
         // Wake the writer so it can drain its queue and stop, instead of waiting on input
-        // that will never come.
+        // that will never come. The loops are cancelled once it has, or after a bounded wait,
+        // so that a client that stopped reading cannot hold up cleanup.
         _outbound.Complete();
+        if (_writeTask != null)
+            await Task.WhenAny(_writeTask, Task.Delay(TimeSpan.FromSeconds(3)));
         _cts.Cancel();
 
         // Send DisconnectNotify to game server if the player had logged in, so the
