@@ -48,19 +48,19 @@ class Program
 
         // Auth is turned on only when this resolves to a non-blank value. The host, port and name
         // above are used only in the startup log line.
-        var dbPassword = DeploymentConfig.TryResolveConnectionString();
+        var connectionString = DeploymentConfig.TryResolveConnectionString();
 
         AuthService? authService = null;
         MasterStatsService? masterStatsService = null;
 
-        if (!string.IsNullOrWhiteSpace(dbPassword))
+        if (!string.IsNullOrWhiteSpace(connectionString))
         {
             // Any exception during setup is caught, and the gateway still starts, forwarding
             // traffic.
             try
             {
                 var optionsBuilder = new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<GameAuthDbContext>();
-                optionsBuilder.UseNpgsql(dbPassword);
+                optionsBuilder.UseNpgsql(connectionString);
                 var dbOptions = optionsBuilder.Options;
                 var dbContextFactory = new GameAuthDbContextFactory(dbOptions);
                 // Creates the tables on first start. A database that can't be reached throws
