@@ -32,7 +32,7 @@ class Program
         var trace = options.ContainsKey("trace");
 
         Console.WriteLine("Drift Quest - WebSocket Gateway");
-        Console.WriteLine($"Version: 1.1 (with Auth)");
+        Console.WriteLine("Version: 1.1 (with Auth)");
         Console.WriteLine();
 
         // Initialize auth if a database is configured (optional)
@@ -59,10 +59,9 @@ class Program
             // traffic.
             try
             {
-                var optionsBuilder = new Microsoft.EntityFrameworkCore.DbContextOptionsBuilder<GameAuthDbContext>();
+                var optionsBuilder = new DbContextOptionsBuilder<GameAuthDbContext>();
                 optionsBuilder.UseNpgsql(connectionString);
-                var dbOptions = optionsBuilder.Options;
-                var dbContextFactory = new GameAuthDbContextFactory(dbOptions);
+                var dbContextFactory = new GameAuthDbContextFactory(optionsBuilder.Options);
                 // Creates the tables on first start. A database that can't be reached throws
                 // here, and the gateway goes on without auth.
                 using (var db = dbContextFactory.CreateDbContext())
