@@ -22,7 +22,7 @@ class Program
         var authBind = options.GetValueOrDefault("bind", "127.0.0.1");
         var authPort = GetIntArg(options, "port", 8081);
 
-        // Game Server (TCP) configuration
+        // Game server (UDP) configuration
         var gameServerHost = options.GetValueOrDefault("gameserverhost", "127.0.0.1");
         var gameServerPort = GetIntArg(options, "gameserverport", 25312);
 
