@@ -385,7 +385,7 @@ public sealed class GatewayOutboundQueue
         }
     }
 
-    public Task WaitAsync(System.Threading.CancellationToken cancellationToken)
+    public Task WaitAsync(CancellationToken cancellationToken)
     {
         TaskCompletionSource<bool>? tcs;
         lock (_gate)
@@ -400,7 +400,7 @@ public sealed class GatewayOutboundQueue
         return WaitWithCancellation(tcs, cancellationToken);
     }
 
-    private static async Task WaitWithCancellation(TaskCompletionSource<bool> tcs, System.Threading.CancellationToken cancellationToken)
+    private static async Task WaitWithCancellation(TaskCompletionSource<bool> tcs, CancellationToken cancellationToken)
     {
         using (cancellationToken.Register(static state => ((TaskCompletionSource<bool>)state!).TrySetCanceled(), tcs))
         {
