@@ -170,13 +170,13 @@ public class ClientProxy : IDisposable
         {
             var wsToUdpTask = WebSocketToUdpLoop();
             var udpToWsTask = UdpReceiveLoop();
-            var sendTask = _writeTask = WebSocketWriteLoop();
+            _writeTask = WebSocketWriteLoop();
             var keepAliveTask = KeepAliveLoop();
 
             // WhenAny does not rethrow a loop's exception. Each loop records its own close reason,
             // so this catch only sees failures raised while starting the loops. The remaining
             // loops keep running until CloseAsync cancels them.
-            await Task.WhenAny(wsToUdpTask, udpToWsTask, sendTask, keepAliveTask);
+            await Task.WhenAny(wsToUdpTask, udpToWsTask, _writeTask, keepAliveTask);
         }
         catch (Exception ex)
         {
